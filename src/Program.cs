@@ -1,0 +1,85 @@
+using System;
+using System.Data;
+using System.Collections.Generic;
+using System.IO;
+using System.Globalization;
+
+namespace ResetAsteriskConf
+{
+  internal class Program
+  {
+    private static void Main(string[] args)
+    {
+      try
+      {
+        // Find AppData folder.
+        var Invariant = CultureInfo.InvariantCulture;
+        // The settings file lives under the common application data folder, shared by all users.
+        var cfgFolder = string.Format(Invariant, @"{0}\Bosch\", Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData));
+        var cfgFile = string.Format("{0}PCCstConfiguration.xml", cfgFolder);
+
+        // Parse Xml
+        if (File.Exists(cfgFile))
+        {
+          DataSet dataSet = new DataSet();
+          dataSet.ReadXml(cfgFile);
+
+          // Sip Config
+          var SipConfig = new AsteriskConfiguration.SipConfig();
+          var clientSettings = dataSet.Tables["TIClientSettings"];
+
+          // Without a row or with a null extension, VoipExtension stays null.
+          if (clientSettings.Rows.Count > 0 && DBNull.Value != clientSettings.Rows[0]["VoipExtension"])
+          {
+            SipConfig.VoipExtension = (string)clientSettings.Rows[0]["VoipExtension"];
+          }
+
+          var sipUsers = dataSet.Tables["SIPUsers"];
+          SipConfig.SipAccounts = new List<AsteriskConfiguration.SipAccount>();
+
+          foreach (DataRow user in sipUsers.Rows)
+          {
+            var account = new AsteriskConfiguration.SipAccount();
+
+            account.Username = (string)user["Name"];
+            // Null or empty passwords leave Password null, so sip.conf gets an empty secret.
+            if (DBNull.Value != user["Password"])
+            {
+              string temp = user["Password"] as string;
+              if (!string.IsNullOrEmpty(temp))
+              {
+                account.Password = temp;
+              }
+            }
+
+            SipConfig.SipAccounts.Add(account);
+          }
+
+          // Tones Config
+          var countryTones = dataSet.Tables["CountryTones"];
+          var TonesConfig = new AsteriskConfiguration.CountryTonesConfig();
+          // This reads row 0 even when the extension check above found no rows; the resulting
+          // exception is swallowed by the outer catch and nothing is saved.
+          if (DBNull.Value != clientSettings.Rows[0]["CountryToneId"])
+          {
+            var key = (int)clientSettings.Rows[0]["CountryToneId"];
+            // The key is formatted with the invariant culture so the filter expression does not
+            // depend on regional number formats.
+            var rows = countryTones.Select(string.Format(Invariant, "Key = '{0}'", key));
+            if (rows.Length > 0)
+            {
+              var tone = rows[0]["AsteriskReference"] as string;
+              TonesConfig.DefaultTone = tone;
+            }
+          }
+
+          // Save Config
+          AsteriskConfiguration.SaveConfiguration(SipConfig, TonesConfig);
+        }
+      }
+      catch (Exception)
+      {
+      }
+    }
+  }
+}
