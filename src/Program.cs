@@ -58,9 +58,7 @@ namespace ResetAsteriskConf
           // Tones Config
           var countryTones = dataSet.Tables["CountryTones"];
           var TonesConfig = new AsteriskConfiguration.CountryTonesConfig();
-          // This reads row 0 even when the extension check above found no rows; the resulting
-          // exception is swallowed by the outer catch and nothing is saved.
-          if (DBNull.Value != clientSettings.Rows[0]["CountryToneId"])
+          if (clientSettings.Rows.Count > 0 && DBNull.Value != clientSettings.Rows[0]["CountryToneId"])
           {
             var key = (int)clientSettings.Rows[0]["CountryToneId"];
             // The key is formatted with the invariant culture so the filter expression does not

@@ -137,6 +137,29 @@ namespace ResetAsteriskConf.Tests
         }
 
         [Fact]
+        public void ProgramWithoutClientRowStillWritesEveryPeer()
+        {
+            const string indications = "[general]\ncountry=us\n";
+            Register(indications).Close();
+
+            RunProgram(Settings(false));
+
+            Assert.Equal(Extensions(string.Empty), File.ReadAllText(Etc("extensions.conf")));
+            Assert.Equal(SIP, File.ReadAllText(Etc("sip.conf")));
+            Assert.Equal(indications, File.ReadAllText(Etc("indications.conf")));
+        }
+
+        [Fact]
+        public void ProgramFillsAnEmptyDefaultCountryOnly()
+        {
+            Register("[general]\ncountry=\n[at]\ndescription = Austria\n").Close();
+
+            RunProgram(Settings(true));
+
+            Assert.Equal("[general]\ncountry=uk\n[at]\ndescription = Austria\n", File.ReadAllText(Etc("indications.conf")));
+        }
+
+        [Fact]
         public void InstallIsFoundByDisplayNameAndConfigFolder()
         {
             using (RegistryKey key = Register(null))
