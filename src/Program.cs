@@ -75,8 +75,11 @@ namespace ResetAsteriskConf
           AsteriskConfiguration.SaveConfiguration(SipConfig, TonesConfig);
         }
       }
-      catch (Exception)
+      catch (Exception ex)
       {
+        // A failure is reported, and the exit code tells the caller that nothing or only part was written.
+        Console.Error.WriteLine(ex.Message);
+        Environment.ExitCode = 1;
       }
     }
   }

@@ -83,8 +83,9 @@ namespace ResetAsteriskConf.Tests
             return dataSet;
         }
 
-        // Runs the program with the settings file in place, then leaves its folder as it was.
-        private static void RunProgram(DataSet settings)
+        // Runs the program with the settings file in place, then leaves its folder as it was;
+        // gives the program's exit code.
+        private static int RunProgram(DataSet settings)
         {
             string folder = Path.GetDirectoryName(SettingsFile);
             bool hadFolder = Directory.Exists(folder);
@@ -94,9 +95,11 @@ namespace ResetAsteriskConf.Tests
             {
                 settings.WriteXml(SettingsFile, XmlWriteMode.WriteSchema);
                 typeof(AsteriskConfiguration).Assembly.EntryPoint.Invoke(null, new object[] { new string[0] });
+                return Environment.ExitCode;
             }
             finally
             {
+                Environment.ExitCode = 0;
                 if (saved != null)
                 {
                     File.WriteAllBytes(SettingsFile, saved);
@@ -129,7 +132,7 @@ namespace ResetAsteriskConf.Tests
         {
             Register("[general]\ncountry=us\t\t; default location\n\n[uk]\ndescription = United Kingdom\n").Close();
 
-            RunProgram(Settings(true));
+            Assert.Equal(0, RunProgram(Settings(true)));
 
             Assert.Equal(Extensions("201"), File.ReadAllText(Etc("extensions.conf")));
             Assert.Equal(SIP, File.ReadAllText(Etc("sip.conf")));
@@ -150,13 +153,30 @@ namespace ResetAsteriskConf.Tests
         }
 
         [Fact]
-        public void ProgramFillsAnEmptyDefaultCountryOnly()
+        public void ProgramSetsTheGeneralCountryOnly()
         {
             Register("[general]\ncountry=\n[at]\ndescription = Austria\n").Close();
 
             RunProgram(Settings(true));
 
             Assert.Equal("[general]\ncountry=uk\n[at]\ndescription = Austria\n", File.ReadAllText(Etc("indications.conf")));
+
+            const string noGeneral = "[at]\ndescription = Austria\n";
+            File.WriteAllText(Etc("indications.conf"), noGeneral);
+
+            Assert.Equal(0, RunProgram(Settings(true)));
+            Assert.Equal(noGeneral, File.ReadAllText(Etc("indications.conf")));
+        }
+
+        [Fact]
+        public void ProgramReportsSettingsItCannotUse()
+        {
+            Register("[general]\ncountry=us\n").Close();
+            var settings = Settings(true);
+            settings.Tables["SIPUsers"].Rows.Add(DBNull.Value, "beta");
+
+            Assert.Equal(1, RunProgram(settings));
+            Assert.False(File.Exists(Etc("sip.conf")));
         }
 
         [Fact]
