@@ -13,9 +13,9 @@ namespace ResetAsteriskConf
       try
       {
         // Find AppData folder.
-        var Invariant = CultureInfo.InvariantCulture;
+        var invariant = CultureInfo.InvariantCulture;
         // The settings file lives under the common application data folder, shared by all users.
-        var cfgFolder = string.Format(Invariant, @"{0}\Bosch\", Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData));
+        var cfgFolder = string.Format(invariant, @"{0}\Bosch\", Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData));
         var cfgFile = string.Format("{0}PCCstConfiguration.xml", cfgFolder);
 
         // Parse Xml
@@ -25,17 +25,17 @@ namespace ResetAsteriskConf
           dataSet.ReadXml(cfgFile);
 
           // Sip Config
-          var SipConfig = new AsteriskConfiguration.SipConfig();
+          var sipConfig = new AsteriskConfiguration.SipConfig();
           var clientSettings = dataSet.Tables["TIClientSettings"];
 
           // Without a row or with a null extension, VoipExtension stays null.
           if (clientSettings.Rows.Count > 0 && DBNull.Value != clientSettings.Rows[0]["VoipExtension"])
           {
-            SipConfig.VoipExtension = (string)clientSettings.Rows[0]["VoipExtension"];
+            sipConfig.VoipExtension = (string)clientSettings.Rows[0]["VoipExtension"];
           }
 
           var sipUsers = dataSet.Tables["SIPUsers"];
-          SipConfig.SipAccounts = new List<AsteriskConfiguration.SipAccount>();
+          sipConfig.SipAccounts = new List<AsteriskConfiguration.SipAccount>();
 
           foreach (DataRow user in sipUsers.Rows)
           {
@@ -52,27 +52,27 @@ namespace ResetAsteriskConf
               }
             }
 
-            SipConfig.SipAccounts.Add(account);
+            sipConfig.SipAccounts.Add(account);
           }
 
           // Tones Config
           var countryTones = dataSet.Tables["CountryTones"];
-          var TonesConfig = new AsteriskConfiguration.CountryTonesConfig();
+          var tonesConfig = new AsteriskConfiguration.CountryTonesConfig();
           if (clientSettings.Rows.Count > 0 && DBNull.Value != clientSettings.Rows[0]["CountryToneId"])
           {
             var key = (int)clientSettings.Rows[0]["CountryToneId"];
             // The key is formatted with the invariant culture so the filter expression does not
             // depend on regional number formats.
-            var rows = countryTones.Select(string.Format(Invariant, "Key = '{0}'", key));
+            var rows = countryTones.Select(string.Format(invariant, "Key = '{0}'", key));
             if (rows.Length > 0)
             {
               var tone = rows[0]["AsteriskReference"] as string;
-              TonesConfig.DefaultTone = tone;
+              tonesConfig.DefaultTone = tone;
             }
           }
 
           // Save Config
-          AsteriskConfiguration.SaveConfiguration(SipConfig, TonesConfig);
+          AsteriskConfiguration.SaveConfiguration(sipConfig, tonesConfig);
         }
       }
       catch (Exception ex)
