@@ -45,10 +45,10 @@ namespace ResetAsteriskConf
             // Null or empty passwords leave Password null, so sip.conf gets an empty secret.
             if (DBNull.Value != user["Password"])
             {
-              string temp = user["Password"] as string;
-              if (!string.IsNullOrEmpty(temp))
+              string password = user["Password"] as string;
+              if (!string.IsNullOrEmpty(password))
               {
-                account.Password = temp;
+                account.Password = password;
               }
             }
 
@@ -66,8 +66,7 @@ namespace ResetAsteriskConf
             var rows = countryTones.Select(string.Format(invariant, "Key = '{0}'", key));
             if (rows.Length > 0)
             {
-              var tone = rows[0]["AsteriskReference"] as string;
-              tonesConfig.DefaultTone = tone;
+              tonesConfig.DefaultTone = rows[0]["AsteriskReference"] as string;
             }
           }
 
